@@ -26,6 +26,14 @@ namespace WinAutomation.Actions.Runtime
             AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            Run(args);
+        }
+
+        // Mono loads Form1's field types when it compiles the method that creates Form1, so that
+        // happens here, after Main has preloaded the embedded libraries and registered the resolver.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Run(string[] args)
+        {
             Application.Run(new Form1(args));
         }
 
