@@ -58,13 +58,15 @@ namespace WinAutomation.Actions.Runtime
             {
                 try
                 {
-                    Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(fileName);
-                    stream.Position = 0;
-                    byte[] fileData = new byte[stream.Length];
-                    stream.Read(fileData, 0, fileData.Length);
-                    // Resources that are not assemblies throw BadImageFormatException and are
-                    // skipped, so other embedded files can sit beside the libraries.
-                    Assembly.Load(fileData);
+                    using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(fileName))
+                    {
+                        stream.Position = 0;
+                        byte[] fileData = new byte[stream.Length];
+                        stream.Read(fileData, 0, fileData.Length);
+                        // Resources that are not assemblies throw BadImageFormatException and are
+                        // skipped, so other embedded files can sit beside the libraries.
+                        Assembly.Load(fileData);
+                    }
                 }
                 catch (BadImageFormatException)
                 {
@@ -108,6 +110,13 @@ namespace WinAutomation.Actions.Runtime
 
         void Job_JobCompleted(RunResult runResult)
         {
+            // The job thread raises this event; the message box and the shutdown belong on the UI
+            // thread. InvokeRequired can't tell, as Mono raises Load before it records that thread.
+            if (Thread.CurrentThread == _JobThread)
+            {
+                this.BeginInvoke(new Job_JobCompletedDelegate(Job_JobCompleted), runResult);
+                return;
+            }
             Environment.ExitCode = CompiledJob.ExitCode;
             if (runResult.RunStatus == RunStatus.Failed)
             {
